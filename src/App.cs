@@ -1,0 +1,4 @@
+namespace HRWS {
+	public partial class App : System.Windows.Application {
+	}
+}
