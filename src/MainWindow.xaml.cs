@@ -466,8 +466,8 @@ namespace HRWS
 				}
 
 				/// <summary>
-				/// The GATT notification arrives off the UI thread, so every control update below
-				/// is marshalled through Dispatcher.
+				/// The GATT notification arrives off the UI thread, so every control read and update
+				/// below is marshalled through Dispatcher.
 				/// </summary>
 				private async void HeartRateCharacteristic_ValueChanged(GattCharacteristic? sender, GattValueChangedEventArgs args)
 				{
@@ -488,7 +488,7 @@ namespace HRWS
 						Dispatcher.Invoke(() => textBlockHeartRate.Text = $"{heartRate}");
 						Dispatcher.Invoke(() => Title = $"{appName} [{heartRate} BPM]");
 						// Hide 'Wait for data' message
-						if (CnavasWaitForData.Visibility == Visibility.Visible)
+						if (Dispatcher.Invoke(() => CnavasWaitForData.Visibility) == Visibility.Visible)
 						{
 								Dispatcher.Invoke(() => CnavasWaitForData.Visibility = Visibility.Collapsed);
 						}
