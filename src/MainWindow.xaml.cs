@@ -58,6 +58,9 @@ namespace HRWS
 				private string appName = string.Empty;
 				private string appVersion = string.Empty;
 				private DispatcherTimer heartRateTimer = new();
+				/// <summary>
+				/// Changed and read on the UI thread only.
+				/// </summary>
 				private List<Point> heartRatePoints = new();
 				/// <summary>
 				/// 50 points at 8 px reach X = 392, which fits the 400-wide HeartRateCanvas.
@@ -467,7 +470,7 @@ namespace HRWS
 
 				/// <summary>
 				/// The GATT notification arrives off the UI thread, so every control read and update
-				/// below is marshalled through Dispatcher.
+				/// below, and the graph's points, are marshalled through Dispatcher.
 				/// </summary>
 				private async void HeartRateCharacteristic_ValueChanged(GattCharacteristic? sender, GattValueChangedEventArgs args)
 				{
@@ -497,12 +500,11 @@ namespace HRWS
 						{
 								// The timer is stopped only by DisconnectBluetooth, so a stopped
 								// timer means a new session, and the graph starts from empty.
-								heartRatePoints.Clear();
-								Dispatcher.Invoke(() => { HeartRatePolyline.Points.Clear(); });
+								Dispatcher.Invoke(() => { heartRatePoints.Clear(); HeartRatePolyline.Points.Clear(); });
 								heartRateTimer.Start();
 						}
 						// Display graph
-						UpdateHeartRateGraph(Convert.ToInt32(heartRate));
+						Dispatcher.Invoke(() => UpdateHeartRateGraph(Convert.ToInt32(heartRate)));
 				}
 
 				/// <summary>
