@@ -491,9 +491,9 @@ namespace HRWS
 						Dispatcher.Invoke(() => textBlockHeartRate.Text = $"{heartRate}");
 						Dispatcher.Invoke(() => Title = $"{appName} [{heartRate} BPM]");
 						// Hide 'Wait for data' message
-						if (Dispatcher.Invoke(() => CnavasWaitForData.Visibility) == Visibility.Visible)
+						if (Dispatcher.Invoke(() => textBlockWaitForData.Visibility) == Visibility.Visible)
 						{
-								Dispatcher.Invoke(() => CnavasWaitForData.Visibility = Visibility.Collapsed);
+								Dispatcher.Invoke(() => textBlockWaitForData.Visibility = Visibility.Collapsed);
 						}
 						// Start timer
 						if (!heartRateTimer.IsEnabled)
