@@ -1,5 +1,4 @@
 namespace HRWS {
-	using System.CodeDom.Compiler;
 	using System.Collections.Generic;
 	using System.Windows;
 	using System.Windows.Controls;
@@ -23,7 +22,7 @@ namespace HRWS {
 			this.GraphPolyline.Points.Clear();
 			foreach (Point point in points) {
 				// Canvas Y grows downward, so the value is flipped. Example: height 130, top 160
-				// (150 + offset 10), point.Y 80 gives 130 - 65 = 65, mid-canvas.
+				// (peak 100 + offset 60), point.Y 80 gives 130 - 65 = 65, mid-canvas.
 				double y = height - ((point.Y / (maxHeartRate + yOffset)) * height);
 				this.GraphPolyline.Points.Add(new Point(point.X, y));
 			}
