@@ -90,7 +90,7 @@ namespace HRWS
 						appName = assembly?.GetName().Name ?? string.Empty;
 						var assemblyVersion = assembly?.GetName().Version ?? new Version(1, 0, 0);
 						appVersion = $"{assemblyVersion.Major}.{assemblyVersion.Minor}.{assemblyVersion.Build}";
-						Dispatcher.Invoke(() => versionTextBlock.Text = $"{appVersion}");
+						Dispatcher.Invoke(() => versionTextBlock.Text = appVersion);
 
 						// Migrate, Load, Source
 						CheckSettingsUpgrade();
@@ -113,12 +113,12 @@ namespace HRWS
 				private async void Window_Loaded(object sender, RoutedEventArgs e)
 				{
 						// Check and notify user about updates
-						Dispatcher.Invoke(() => Title = $"{appName} [{"Checking for updates..."}]");
+						Dispatcher.Invoke(() => Title = $"{appName} [Checking for updates...]");
 						// The update check completes before the web server starts and before the
 						// rename notice is shown, so the overlay page is served only after both
 						// return.
 						updateInfo = await Klassen.UpdateService.CheckForUpdatesAsync(appVersion);
-						Dispatcher.Invoke(() => Title = $"{appName}");
+						Dispatcher.Invoke(() => Title = appName);
 
 						// Check and notify user about app name modifying
 						if (IsAppNameModified())
@@ -349,7 +349,7 @@ namespace HRWS
 								string finalHash = await Sha256(authHash + challenge);
 
 								// Prepare identify request
-								var identifyRequest = JsonSerializer.Serialize(new
+								return JsonSerializer.Serialize(new
 								{
 										op = 1,
 										d = new
@@ -358,7 +358,6 @@ namespace HRWS
 												authentication = finalHash
 										}
 								});
-								return identifyRequest;
 						}
 				}
 
@@ -370,7 +369,7 @@ namespace HRWS
 				{
 						using (SHA256 sha256 = SHA256.Create())
 						{
-								var bytes = System.Text.Encoding.UTF8.GetBytes(message);
+								var bytes = Encoding.UTF8.GetBytes(message);
 								return Convert.ToBase64String(await Task.Run(() => sha256.ComputeHash(bytes)));
 						}
 				}
@@ -446,7 +445,7 @@ namespace HRWS
 														isBluetoothConnected = true;
 														// Set indicator and buttons
 														SwitchBluetoothButton();
-														// Do neccessarry steps to notify for updates
+														// Do necessary steps to notify for updates
 														btWatcher.Stop();
 														// Subscribing before enabling notifications in the
 														// descriptor means the first notification cannot
@@ -504,7 +503,7 @@ namespace HRWS
 								heartRateTimer.Start();
 						}
 						// Display graph
-						Dispatcher.Invoke(() => UpdateHeartRateGraph(Convert.ToInt32(heartRate)));
+						Dispatcher.Invoke(() => UpdateHeartRateGraph(heartRate));
 				}
 
 				/// <summary>
@@ -586,7 +585,7 @@ namespace HRWS
 								textBlockMaxValue.Text = $"{maxHeartRate + yOffset} bpm";
 						});
 						// Display graph in windowed mode
-						Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+						Application.Current.Dispatcher.BeginInvoke(() =>
 						{
 								if (graphWindow != null && graphWindow.IsLoaded)
 								{
@@ -595,7 +594,7 @@ namespace HRWS
 										// queued call runs.
 										graphWindow.RefreshGraph(heartRatePoints, maxHeartRate, yOffset, heartRate);
 								}
-						}));
+						});
 				}
 
 				//
@@ -695,7 +694,7 @@ namespace HRWS
 								// Reset Text
 								Dispatcher.Invoke(() => textBlockCurrentHeartRate.Text = string.Empty);
 								Dispatcher.Invoke(() => textBlockHeartRate.Text = "--");
-								Dispatcher.Invoke(() => Title = $"{appName}");
+								Dispatcher.Invoke(() => Title = appName);
 								// Reset graph
 								heartRatePoints.Clear();
 								Dispatcher.Invoke(() =>
@@ -765,12 +764,12 @@ namespace HRWS
 						{
 								// Callers pass non-empty text only. MailAddress throws
 								// ArgumentException on empty input, which is not caught here.
-								var mailAddress = new MailAddress(emailAddress);
+								_ = new MailAddress(emailAddress);
 								return true;
 						}
 						catch (FormatException)
 						{
-								// FormMat exception means that the email address is invalid
+								// FormatException means that the email address is invalid
 								return false;
 						}
 				}
@@ -944,7 +943,7 @@ namespace HRWS
 						}
 						else
 						{
-								textBlockVersion.Text = $"Currently unable to load the changelog";
+								textBlockVersion.Text = "Currently unable to load the changelog";
 								textBlockVersion.Foreground = new SolidColorBrush(Colors.Red);
 						}
 						HamburgerPopup.IsOpen = false;
