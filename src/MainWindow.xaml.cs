@@ -880,9 +880,9 @@ namespace HRWS
 						// Get application name
 						var runningApp = Process.GetCurrentProcess();
 						// ProcessName has no ".exe" extension; the comparison ignores case.
-						var appName = @"HRWS";
+						var expectedAppName = @"HRWS";
 						// Compare the running application's name with the expected name
-						if (!runningApp.ProcessName.Equals(appName, StringComparison.OrdinalIgnoreCase))
+						if (!runningApp.ProcessName.Equals(expectedAppName, StringComparison.OrdinalIgnoreCase))
 						{
 								return true;
 						}
